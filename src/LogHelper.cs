@@ -1,0 +1,19 @@
+using System;
+using System.IO;
+
+namespace BradeLin
+{
+    class LogHelper
+    {
+        //所有串口共用一个日志文件，放在程序目录下，多个串口同时写日志时依次写入
+        private static readonly Object LogLock = new Object();
+
+        public void WriteLog(String Msg)
+        {
+            lock (LogLock)
+            {
+                File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ComDownload.log"), Msg);
+            }
+        }
+    }
+}
