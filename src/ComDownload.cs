@@ -202,10 +202,9 @@ namespace BradeLin
                             {
                                 Write(DownloadStream[DownloadLineIndex - 2]);
                             }
-                            // Percent is taken against DownloadStream.Count without the two
-                            // sequence lines, so it can pass 100; e.g. 50 file lines give 52% at
-                            // index 26 and 104% at index 52.
-                            int CurPercent = DownloadLineIndex * 100 / DownloadStream.Count;
+                            // Percent is taken against all DownloadStream.Count+2 lines, the two
+                            // sequence lines included, so it stays below 100.
+                            int CurPercent = DownloadLineIndex * 100 / (DownloadStream.Count+2);
                             if (CurPercent > DownloadLinePercent)
                             {
                                 DownloadLinePercent = CurPercent;

@@ -42,6 +42,7 @@ namespace BradeLin
                 Assert.Contains("烧录成功", Line);
                 Assert.NotEmpty(Percents);
                 Assert.Equal(Percents.OrderBy(p => p).Distinct(), Percents);
+                Assert.True(Percents.Last() <= 100);
                 String[] HexLines = File.ReadAllLines(HexFile);
                 Assert.Equal(HexLines.Select(l => l.Substring(1)), Board.Records());
                 String Log = File.ReadAllText(Path.Combine(WorkDir, "ComDownload.log"));
