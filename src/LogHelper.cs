@@ -12,7 +12,11 @@ namespace BradeLin
         {
             lock (LogLock)
             {
-                File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ComDownload.log"), Msg);
+                //共享打开：COM_closeFromOutside中止的线程留下未关闭的文件时，之后仍能写入
+                using (StreamWriter Writer = new StreamWriter(new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ComDownload.log"), FileMode.Append, FileAccess.Write, FileShare.ReadWrite)))
+                {
+                    Writer.Write(Msg);
+                }
             }
         }
     }
