@@ -38,7 +38,12 @@ namespace BradeLin
                     }
                 }
                 Start.StandardInput.WriteLine();
-                Assert.True(Start.WaitForExit(5000));
+                bool Exited = Start.WaitForExit(5000);
+                if (!Exited)
+                {
+                    Start.Kill();
+                }
+                Assert.True(Exited);
                 Assert.Contains("烧录成功", Line);
                 Assert.NotEmpty(Percents);
                 Assert.Equal(Percents.OrderBy(p => p).Distinct(), Percents);
