@@ -8,6 +8,8 @@ namespace BradeLin
     class Bootloader : IDisposable
     {
         public static readonly String Root = FindRoot(AppDomain.CurrentDomain.BaseDirectory);
+        //各测试共用的HEX文件
+        public static readonly String UpdateHex = Path.Combine(Root, "tests", "update.hex");
         public readonly String Port;
         private readonly Process StandIn;
 

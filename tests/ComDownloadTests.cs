@@ -28,7 +28,7 @@ namespace BradeLin
 
         private static List<String> UpdateHex()
         {
-            return File.ReadAllLines(Path.Combine(Bootloader.Root, "tests", "update.hex")).ToList();
+            return File.ReadAllLines(Bootloader.UpdateHex).ToList();
         }
 
         //如同程序启动：打开串口、清缓冲、开始升级

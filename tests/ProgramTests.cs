@@ -16,7 +16,7 @@ namespace BradeLin
             //程序复制到自己的目录运行，日志文件不与其它测试共用
             String WorkDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BradeLin.exe"), Path.Combine(WorkDir, "BradeLin.exe"));
-            String HexFile = Path.Combine(Bootloader.Root, "tests", "update.hex");
+            String HexFile = Bootloader.UpdateHex;
             using (Bootloader Board = new Bootloader())
             {
                 ProcessStartInfo Info = new ProcessStartInfo("mono", "\"" + Path.Combine(WorkDir, "BradeLin.exe") + "\" " + Board.Port + " 115200 \"" + HexFile + "\"")
