@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.IO;
 using System.IO.Ports;
 using System.Threading;
 
@@ -282,12 +283,13 @@ namespace BradeLin
             {
                 try
                 {
-                    // A pair that is not valid hex leaves that byte as it was, while the returned
-                    // count still includes it.
+                    // A pair that is not valid hex is rejected with -1 as well, so Write sends
+                    // nothing for that line.
                     arr[i] = Convert.ToByte(s.Substring((2 * i), 2), 16);
                 }
                 catch (Exception ex)
                 {
+                    return -1;
                 }
             }
             return len;
@@ -347,6 +349,15 @@ namespace BradeLin
                 }
                 catch (TimeoutException)
                 {
+                }
+                //设备拔出或串口出错：结束循环，由下面报告升级中断并关闭串口
+                catch (IOException)
+                {
+                    ThreadReadSerialPort1_continue = false;
+                }
+                catch (InvalidOperationException)
+                {
+                    ThreadReadSerialPort1_continue = false;
                 }
                 // The timeout is checked after every read or read timeout, so it fires within
                 // about COM_TIMEOUT past WattingTimeOut.
