@@ -341,10 +341,9 @@ namespace BradeLin
                     logCom.WriteLog("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "]" + ComRecvMsg + EnterLine);
                     if (StartUpdate == true)
                     {
-                        DateTime TT = DateTime.Now;
                         // Replies are trimmed so the carriage return before the newline does not
                         // stop them matching the one-letter acknowledgements.
-                        ComUpdateStateMachine(ComRecvMsg.Trim(), TT);
+                        ComUpdateStateMachine(ComRecvMsg.Trim(), DateTime.Now);
                     }
                 }
                 catch (TimeoutException)
