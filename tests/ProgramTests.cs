@@ -16,10 +16,9 @@ namespace BradeLin
             //程序复制到自己的目录运行，日志文件不与其它测试共用
             String WorkDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BradeLin.exe"), Path.Combine(WorkDir, "BradeLin.exe"));
-            String HexFile = Bootloader.UpdateHex;
             using (Bootloader Board = new Bootloader())
             {
-                ProcessStartInfo Info = new ProcessStartInfo("mono", "\"" + Path.Combine(WorkDir, "BradeLin.exe") + "\" " + Board.Port + " 115200 \"" + HexFile + "\"")
+                ProcessStartInfo Info = new ProcessStartInfo("mono", "\"" + Path.Combine(WorkDir, "BradeLin.exe") + "\" " + Board.Port + " 115200 \"" + Bootloader.UpdateHex + "\"")
                 {
                     UseShellExecute = false,
                     RedirectStandardInput = true,
@@ -48,7 +47,7 @@ namespace BradeLin
                 Assert.NotEmpty(Percents);
                 Assert.Equal(Percents.OrderBy(p => p).Distinct(), Percents);
                 Assert.True(Percents.Last() <= 100);
-                String[] HexLines = File.ReadAllLines(HexFile);
+                String[] HexLines = File.ReadAllLines(Bootloader.UpdateHex);
                 Assert.Equal(HexLines.Select(l => l.Substring(1)), Board.Records());
                 String Log = File.ReadAllText(Path.Combine(WorkDir, "ComDownload.log"));
                 Assert.Contains("]B\r\n", Log);
